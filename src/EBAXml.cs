@@ -412,6 +412,7 @@ namespace PriviNia.Utils
 		public void EBAGetHandler_CreateNewRecord(string IndexFieldValue)
 		{
 			int i;
+			EBA_GetHandlerArray.Clear();
 			for (i=0;i<EBA_GetHandlerFields;i++)
 			{
 				EBA_GetHandlerArray.Add("");
