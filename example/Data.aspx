@@ -2,7 +2,7 @@
 <%@ Import Namespace="System.Data" %>
 <script runat="server">
 // LPPage's data calls on the site's connection strings, each written as "call: row; row", the
-// values of a row joined by "|".
+// values of a row joined by "|". The customer that it adds is deleted at the end.
 void Show(string call, DataTable table) {
   Response.Write(call + ": ");
   for (int i = 0; i < table.Rows.Count; i++)
@@ -23,6 +23,7 @@ void Page_Load(object sender, EventArgs e) {
   Show("GetDataView by name", GetDataView("DBConn", "SELECT item FROM orders WHERE amount > 100").ToTable());
   Response.Write("myLPTesting: " + myLPTesting() + "\n");
   Show("GetDataTableAS", GetDataTableAS("Lite", "SELECT id, name, city FROM customers ORDER BY id"));
+  UpdateData("DELETE FROM customers WHERE id = 4");
   Response.End();
 }
 </script>
