@@ -59,7 +59,7 @@ namespace PriviNia.Utils.Stubs
 							Done(reply, 0, 0);
 							break;
 						case 0x01:
-							RunBatch(reply, Encoding.Unicode.GetString(message, HeadersLength(message), message.Length - HeadersLength(message)));
+							RunBatch(reply, message);
 							break;
 						case 0x0E:
 							TransactionRequest(reply, message, HeadersLength(message));
@@ -184,8 +184,10 @@ namespace PriviNia.Utils.Stubs
 			Write(ms, BitConverter.GetBytes(1));
 		}
 
-		void RunBatch(MemoryStream reply, string sql)
+		void RunBatch(MemoryStream reply, byte[] message)
 		{
+			int skip = HeadersLength(message);
+			string sql = Encoding.Unicode.GetString(message, skip, message.Length - skip);
 			try
 			{
 				OdbcCommand cmd = new OdbcCommand(sql, conn, trans);
