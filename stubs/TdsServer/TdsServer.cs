@@ -62,7 +62,7 @@ namespace PriviNia.Utils.Stubs
 							RunBatch(reply, message);
 							break;
 						case 0x0E:
-							TransactionRequest(reply, message, HeadersLength(message));
+							TransactionRequest(reply, message);
 							break;
 						case 0x06:
 							Done(reply, 0x20, 0);
@@ -289,15 +289,15 @@ namespace PriviNia.Utils.Stubs
 		}
 
 		// Request types: 5 begins (with an isolation level byte), 7 commits, 8 rolls back.
-		void TransactionRequest(MemoryStream reply, byte[] message, int offset)
+		void TransactionRequest(MemoryStream reply, byte[] message)
 		{
-			int request = BitConverter.ToUInt16(message, offset);
-			Console.WriteLine("TdsServer: transaction " + (request == 5 ? "begun" : request == 7 ? "committed" : "rolled back"));
+			int request = BitConverter.ToUInt16(message, HeadersLength(message));
 			if (request == 5)
 			{
 				EndTransaction(false);
 				trans = conn.BeginTransaction();
 				transId++;
+				Console.WriteLine("TdsServer: transaction begun");
 				reply.WriteByte(0xE3);
 				WriteU16(reply, 11);
 				Write(reply, new byte[] { 8, 8 });
@@ -307,6 +307,7 @@ namespace PriviNia.Utils.Stubs
 			else if (request == 7 || request == 8)
 			{
 				EndTransaction(request == 7);
+				Console.WriteLine("TdsServer: transaction " + (request == 7 ? "committed" : "rolled back"));
 				reply.WriteByte(0xE3);
 				WriteU16(reply, 11);
 				Write(reply, new byte[] { (byte)(request == 7 ? 9 : 10), 0, 8 });
