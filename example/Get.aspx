@@ -9,9 +9,8 @@ void Page_Load(object sender, EventArgs e) {
   foreach (System.Data.DataRow row in customers.Rows) {
     EBAGetHandler_CreateNewRecord(row[0].ToString());
     for (int c = 1; c < customers.Columns.Count; c++)
-      if (!row.IsNull(c))
-        EBAGetHandler_DefineRecordFieldValue(customers.Columns[c].ColumnName,
-          row[c] is DateTime ? EBAGetHandler_ConvertDate(row[c]) : row[c].ToString());
+      EBAGetHandler_DefineRecordFieldValue(customers.Columns[c].ColumnName,
+        customers.Columns[c].DataType == typeof(DateTime) ? EBAGetHandler_ConvertDate(row[c]) : row[c].ToString());
     EBAGetHandler_SaveRecord();
   }
   EBAGetHandler_CompleteGet();

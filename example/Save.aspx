@@ -13,7 +13,7 @@ void Page_Load(object sender, EventArgs e) {
   for (int i = 0; i < count; i++) {
     EBAProgress_WriteProgress(i + 1, count);
     if (EBASaveHandler_getFieldValue(i, "name") == "")
-      EBAProgress_WriteError("Record " + EBASaveHandler_getFieldValue(i, "$key") + " has no name");
+      EBAProgress_WriteError("Record " + EBASaveHandler_getFieldValue(i, "$key") + " has no \"name\"");
   }
   EBAProgress_WriteCloseTag();
   Response.End();

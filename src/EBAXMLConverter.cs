@@ -27,10 +27,11 @@ namespace PriviNia.Utils
 		}
 
 		/// <summary>
-		/// Resets the field count only. m_FieldNames keeps its entries; ClearFields empties both.
+		/// Empties the field names and resets the field count, so that a new field list starts at 0.
 		/// </summary>
 		public      void Initialize()
 		{
+		    m_FieldNames.Clear();
 		    m_NumFields=0;
 		}
 		    
@@ -130,7 +131,7 @@ namespace PriviNia.Utils
 			{
 				if(X==keyfield)
 				{
-                    sY=sY+"xk=\""+Values[X].ToString()+"\" ";
+                    sY=sY+"xk=\""+System.Security.SecurityElement.Escape(Values[X].ToString())+"\" ";
 				}
 				else
 				{

@@ -376,7 +376,7 @@ namespace PriviNia.Utils
 		public void EBAProgress_WriteError(string sError)
 		{
 			string sX;
-			sX="<er a=\""+sError+"\" />";
+			sX="<er a=\""+System.Security.SecurityElement.Escape(sError)+"\" />";
             HttpContext.Current.Response.Write(sX);
 		}
 
@@ -461,9 +461,10 @@ namespace PriviNia.Utils
 
 		public string EBAGetHandler_ConvertDate(object myDate)
 		{
-			// Any string input, including an already formatted date, returns an empty string.
-			// Other values are converted and formatted as zero-padded year-month-day.
-			if(myDate.GetType().ToString().Equals("System.String"))
+			// Null, a database null and any string input, including an already formatted date,
+			// return an empty string. Other values are converted and formatted as zero-padded
+			// year-month-day.
+			if(myDate==null || myDate is DBNull || myDate.GetType().ToString().Equals("System.String"))
 			{
 				return("");
 			}

@@ -43,8 +43,8 @@ public class RuleTests
 		converter.KeyFieldName = "key";
 		converter.AddField("key");
 		converter.AddField("a<b>");
-		converter.AddRecordWithType("r", new ArrayList { "1", "x&\"<>\n" });
-		Assert.Equal("<root fields=\"a&lt;b&gt;\" keys=\"a&lt;b&gt;\"><r xk=\"1\" a=\"x&amp;&quot;&lt;&gt;&#10;\"  /></root>",
+		converter.AddRecordWithType("r", new ArrayList { "R&D \"1\"", "x&\"<>\n" });
+		Assert.Equal("<root fields=\"a&lt;b&gt;\" keys=\"a&lt;b&gt;\"><r xk=\"R&amp;D &quot;1&quot;\" a=\"x&amp;&quot;&lt;&gt;&#10;\"  /></root>",
 			converter.GetEBAXML());
 	}
 

@@ -90,7 +90,7 @@ public class SiteTests : IClassFixture<Site>
 	[Fact]
 	public void SaveHandlerReportsProgressAndAnError()
 	{
-		Assert.Equal("<root><e a=\"1\" b=\"2\" /><e a=\"2\" b=\"2\" /><er a=\"Record 1 has no name\" /></root>",
+		Assert.Equal("<root><e a=\"1\" b=\"2\" /><e a=\"2\" b=\"2\" /><er a=\"Record 1 has no &quot;name&quot;\" /></root>",
 			site.Post("Save.aspx?progress", ChangeSet));
 	}
 
