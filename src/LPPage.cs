@@ -114,17 +114,20 @@ namespace PriviNia.Utils {
    		DataSet ds = new DataSet();
    		
    		conn.Open();
+   		try {
+   		  SqlTransaction myTrans = null;
+   		  SqlCommand oCmd = new SqlCommand(cQuery, conn);
+   		  myTrans = conn.BeginTransaction(IsolationLevel.ReadUncommitted);
+   		  oCmd.Transaction = myTrans;
+   		  oDataAdapter.SelectCommand = oCmd;
    		
-   		SqlTransaction myTrans = null;
-   		SqlCommand oCmd = new SqlCommand(cQuery, conn);
-   		myTrans = conn.BeginTransaction(IsolationLevel.ReadUncommitted);
-   		oCmd.Transaction = myTrans;
-   		oDataAdapter.SelectCommand = oCmd;
-   		
-      oDataAdapter.Fill(ds, "DataSetResult");
-      DataTable sqlTable = ds.Tables[0];
-      conn.Close();
-      return sqlTable;
+        oDataAdapter.Fill(ds, "DataSetResult");
+        DataTable sqlTable = ds.Tables[0];
+        return sqlTable;
+      }
+      finally {
+        conn.Close();
+      }
 		}
 		
 	public System.Data.DataTable XGetDataTable(string sConnStr,string cQuery) {
@@ -134,17 +137,20 @@ namespace PriviNia.Utils {
    		DataSet ds = new DataSet();
    		
    		conn.Open();
+   		try {
+   		  SqlTransaction myTrans = null;
+   		  SqlCommand oCmd = new SqlCommand(cQuery, conn);
+   		  myTrans = conn.BeginTransaction(IsolationLevel.ReadUncommitted);
+   		  oCmd.Transaction = myTrans;
+   		  oDataAdapter.SelectCommand = oCmd;
    		
-   		SqlTransaction myTrans = null;
-   		SqlCommand oCmd = new SqlCommand(cQuery, conn);
-   		myTrans = conn.BeginTransaction(IsolationLevel.ReadUncommitted);
-   		oCmd.Transaction = myTrans;
-   		oDataAdapter.SelectCommand = oCmd;
-   		
-      oDataAdapter.Fill(ds, "DataSetResult");
-      DataTable sqlTable = ds.Tables[0];
-      conn.Close();
-      return sqlTable;
+        oDataAdapter.Fill(ds, "DataSetResult");
+        DataTable sqlTable = ds.Tables[0];
+        return sqlTable;
+      }
+      finally {
+        conn.Close();
+      }
 		}
 		public void UpdateData(string dbSQL) {
 			string connStr = ConfigurationManager.ConnectionStrings["DBConn"].ConnectionString;
@@ -152,8 +158,12 @@ namespace PriviNia.Utils {
    		SqlCommand ocmd = new SqlCommand(dbSQL, conn);
    		
    		ocmd.Connection.Open();
-			ocmd.ExecuteNonQuery();
-			ocmd.Connection.Close();
+			try {
+				ocmd.ExecuteNonQuery();
+			}
+			finally {
+				ocmd.Connection.Close();
+			}
 		}
 
 	public void UpdateDataByConnString(string sConName, string dbSQL) {
@@ -162,8 +172,12 @@ namespace PriviNia.Utils {
    		SqlCommand ocmd = new SqlCommand(dbSQL, conn);
    		
    		ocmd.Connection.Open();
-			ocmd.ExecuteNonQuery();
-			ocmd.Connection.Close();
+			try {
+				ocmd.ExecuteNonQuery();
+			}
+			finally {
+				ocmd.Connection.Close();
+			}
 		}
 		
 

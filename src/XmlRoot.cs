@@ -200,7 +200,7 @@ namespace PriviNia.Utils {
 		
 		private int FindFieldIndex(string sFieldName) {
 			int nIdx = -1;
-	    for (int nCount=0;nCount < m_FieldNames.Length;nCount++) {
+	    for (int nCount=0;m_FieldNames != null && nCount < m_FieldNames.Length;nCount++) {
 	  	  if (m_FieldNames[nCount].ToLower().Equals(sFieldName.ToLower())) {
 	      	  nIdx = nCount;
 	          break;
