@@ -110,10 +110,10 @@ namespace PriviNia.Utils
         public void AddRecordWithType(string EBARecordType, ArrayList Values)
 		{
 			int keyfield;
-            string sCX;
+            string sColumnLetter;
 			int X;
 			int savei;
-            string sY = string.Empty;
+            string sRecordXml = string.Empty;
 			savei=0;
 			for (X=0;X<m_NumFields;X++)
 			{
@@ -125,25 +125,25 @@ namespace PriviNia.Utils
 				}
 			}
             keyfield=savei;
-            sY="<"+EBARecordType+" ";
+            sRecordXml="<"+EBARecordType+" ";
 			savei=0;
             for (X=0;X<m_NumFields;X++)
 			{
 				if(X==keyfield)
 				{
-                    sY=sY+"xk=\""+System.Security.SecurityElement.Escape(Values[X].ToString())+"\" ";
+                    sRecordXml=sRecordXml+"xk=\""+System.Security.SecurityElement.Escape(Values[X].ToString())+"\" ";
 				}
 				else
 				{
-                    sCX=GetColumnIndexLetter(savei);
-					sY=sY+sCX+"=\""+EncodeXMLString(Values[X].ToString())+"\" ";  
+                    sColumnLetter=GetColumnIndexLetter(savei);
+					sRecordXml=sRecordXml+sColumnLetter+"=\""+EncodeXMLString(Values[X].ToString())+"\" ";  
 					// The letter counter advances only for non-key fields, so the letters stay
 					// contiguous from "a".
 					savei++;
 				}
 			}
-            sY=sY+" />";
-			m_RecordsXml=m_RecordsXml+sY;
+            sRecordXml=sRecordXml+" />";
+			m_RecordsXml=m_RecordsXml+sRecordXml;
 		}
 		    
 
@@ -167,7 +167,7 @@ namespace PriviNia.Utils
 		/// </summary>
 		public string GetEBAXML()
 		{
-			string sXY = "<root fields=\"";
+			string sRootXml = "<root fields=\"";
 			string delim="";
 			int X;
 			
@@ -180,20 +180,20 @@ namespace PriviNia.Utils
 				   keyfield=X;
 			   }
 			}
-			string sXX="";
+			string sFieldList="";
 			for (X=0;X<m_NumFields;X++)
 			{
 				if(!(keyfield==X))
 				{
-					sXX=sXX+delim+m_FieldNames[X].ToString();
+					sFieldList=sFieldList+delim+m_FieldNames[X].ToString();
 					delim="|";
 				}
 			}
-			sXX=EncodeXMLString(sXX);
-			sXY=sXY+sXX+"\" keys=\""+sXX+"\">";
-			sXY=sXY+m_RecordsXml;
-			sXY=sXY+"</root>";
-			m_Xml=sXY;
+			sFieldList=EncodeXMLString(sFieldList);
+			sRootXml=sRootXml+sFieldList+"\" keys=\""+sFieldList+"\">";
+			sRootXml=sRootXml+m_RecordsXml;
+			sRootXml=sRootXml+"</root>";
+			m_Xml=sRootXml;
 			return m_Xml;
 		}
 		    

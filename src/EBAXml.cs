@@ -32,14 +32,14 @@ namespace PriviNia.Utils
         /// Returns the one-based Index of the last case-insensitive name match, or -1 if nothing
         /// matches. Callers treat any value below 1 as "not found" and return an empty string.
         /// </summary>
-        private int GetFieldIndex(FieldMappings[] m_FieldMaps, string sFieldName)
+        private int GetFieldIndex(FieldMappings[] FieldMaps, string sFieldName)
         {
             int iIndex = -1;
-            for (int fidx = 0; fidx < m_FieldMaps.Length; fidx++)
+            for (int fidx = 0; fidx < FieldMaps.Length; fidx++)
             {
-                if (m_FieldMaps[fidx].FieldName.ToLower().Equals(sFieldName.ToLower()))
+                if (FieldMaps[fidx].FieldName.ToLower().Equals(sFieldName.ToLower()))
                 {
-                    iIndex = m_FieldMaps[fidx].Index;
+                    iIndex = FieldMaps[fidx].Index;
                 }
             }
             return iIndex;
@@ -65,16 +65,16 @@ namespace PriviNia.Utils
 		/// </summary>
 		public int EBASaveHandler_ReturnCount()
 		{
-            int CountOfInserts = 0;
+            int CountOfRecords = 0;
             int i=0;
             for (i=0;i<EBA_updategramRecords.Length;i++)
             {
                 if (EBA_updategramRecords[i].EBAType.Equals("update") || EBA_updategramRecords[i].EBAType.Equals("insert"))
                 {
-                    CountOfInserts++;
+                    CountOfRecords++;
                 }
             }
-            return CountOfInserts;
+            return CountOfRecords;
 		}
 
 		public int EBASaveHandler_ReturnUpdateCount()

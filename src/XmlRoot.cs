@@ -83,8 +83,8 @@ namespace PriviNia.Utils {
     public string GetColumnIndexLetter(int ColumnIndex) {
       string sColumn;
 	    if (ColumnIndex > 25){
-	      int View =  ColumnIndex / 26;   
-	      sColumn = Convert.ToChar(View + 96).ToString() + Convert.ToChar((ColumnIndex % 26 + 97)).ToString() ;
+	      int nFirstLetter =  ColumnIndex / 26;   
+	      sColumn = Convert.ToChar(nFirstLetter + 96).ToString() + Convert.ToChar((ColumnIndex % 26 + 97)).ToString() ;
 	    }
 	    else
 	      sColumn = Convert.ToChar(ColumnIndex  + 97).ToString();
@@ -108,7 +108,7 @@ namespace PriviNia.Utils {
   		m_Id = nId;
 	    m_RootCount = RootNode.ChildNodes.Count;
       m_InsertCount = 0; m_UpdateCount = 0; m_DeleteCount = 0;
-      XmlNodeList InsertNodelist = RootNode.ChildNodes;
+      XmlNodeList CommandNodelist = RootNode.ChildNodes;
       m_InsertRecords = new ArrayList();
       m_UpdateRecords = new ArrayList();
       m_DeleteRecords = new ArrayList();
@@ -119,23 +119,23 @@ namespace PriviNia.Utils {
       	m_FieldNames = SplitStr(RootNode.Attributes["fields"].Value);
       }
 
-      for (int nIdx = 0; nIdx < InsertNodelist.Count; nIdx++) {
-	      if (InsertNodelist[nIdx].Name.Equals("insert")) {
+      for (int nIdx = 0; nIdx < CommandNodelist.Count; nIdx++) {
+	      if (CommandNodelist[nIdx].Name.Equals("insert")) {
       		m_InsertCount++;
 					xRootCommand = new XmlRootCommand();
-					xRootCommand.ProcessRecords(InsertNodelist[nIdx].Name, InsertNodelist[nIdx]);
+					xRootCommand.ProcessRecords(CommandNodelist[nIdx].Name, CommandNodelist[nIdx]);
 					m_InsertRecords.Add(xRootCommand);
 	      }
-	      if (InsertNodelist[nIdx].Name.Equals("update")) {
+	      if (CommandNodelist[nIdx].Name.Equals("update")) {
       		m_UpdateCount++;
 					xRootCommand = new XmlRootCommand();
-					xRootCommand.ProcessRecords(InsertNodelist[nIdx].Name,InsertNodelist[nIdx]);
+					xRootCommand.ProcessRecords(CommandNodelist[nIdx].Name,CommandNodelist[nIdx]);
 					m_UpdateRecords.Add(xRootCommand);
 	      }
-	      if (InsertNodelist[nIdx].Name.Equals("delete")) {
+	      if (CommandNodelist[nIdx].Name.Equals("delete")) {
       		m_DeleteCount++;
 					xRootCommand = new XmlRootCommand();
-					xRootCommand.ProcessRecords(InsertNodelist[nIdx].Name, InsertNodelist[nIdx]);
+					xRootCommand.ProcessRecords(CommandNodelist[nIdx].Name, CommandNodelist[nIdx]);
 					m_DeleteRecords.Add(xRootCommand);
 	      }
 	    }

@@ -167,8 +167,8 @@ namespace PriviNia.Utils {
   private string GetColumnIndexLetter(int ColumnIndex) {
      string sColumn;
     if (ColumnIndex > 25){
-      int View =  ColumnIndex / 26;   
-      sColumn = Convert.ToChar(View + 96).ToString() + Convert.ToChar((ColumnIndex % 26 + 97)).ToString() ;
+      int nFirstLetter =  ColumnIndex / 26;   
+      sColumn = Convert.ToChar(nFirstLetter + 96).ToString() + Convert.ToChar((ColumnIndex % 26 + 97)).ToString() ;
     }
     else
       sColumn = Convert.ToChar(ColumnIndex  + 97).ToString();
