@@ -55,8 +55,7 @@ namespace PriviNia.Utils
 		//Take in a string and return the XML friendly string
 		private string EncodeXMLString(string str)
 		{
-			string ret="";
-            ret=str;
+			string ret=str;
 			// An empty string is returned as is.
 			if (str!=string.Empty)
 			{
@@ -113,7 +112,7 @@ namespace PriviNia.Utils
             string sColumnLetter;
 			int X;
 			int savei;
-            string sRecordXml = string.Empty;
+            string sRecordXml;
 			savei=0;
 			for (X=0;X<m_NumFields;X++)
 			{
@@ -155,7 +154,7 @@ namespace PriviNia.Utils
             HttpContext.Current.Response.Buffer=true;
             HttpContext.Current.Response.Clear();
             HttpContext.Current.Response.ContentType="text/xml";
-			XmlDataDocument MyDoc = new System.Xml.XmlDataDocument();
+			XmlDataDocument MyDoc = new XmlDataDocument();
 			MyDoc.LoadXml(GetEBAXML());
             MyDoc.Save(HttpContext.Current.Response.OutputStream);
 		}
@@ -213,7 +212,7 @@ namespace PriviNia.Utils
             for (int i = 0; i < FieldNames.Length; i++)
 			{
 				m_FieldMaps[i]=new FieldMappings();
-				m_FieldMaps[i].FieldName=(string) FieldNames[i];
+				m_FieldMaps[i].FieldName=FieldNames[i];
                 // Index is one-based, so Index - 1 is the position in a record's Values list.
                 m_FieldMaps[i].Index = (i + 1);
 			}	

@@ -367,17 +367,13 @@ namespace PriviNia.Utils
 
 		public void EBAProgress_WriteProgress(int nCur, int nToGo)
 		{
-			string sY;
 			// Example: nCur 3 and nToGo 10 give <e a="3" b="10" />.
-			sY="<e a=\""+nCur.ToString()+"\" b=\""+nToGo.ToString()+"\" />";
-            HttpContext.Current.Response.Write(sY);
+            HttpContext.Current.Response.Write("<e a=\""+nCur.ToString()+"\" b=\""+nToGo.ToString()+"\" />");
 		}
 
 		public void EBAProgress_WriteError(string sError)
 		{
-			string sX;
-			sX="<er a=\""+System.Security.SecurityElement.Escape(sError)+"\" />";
-            HttpContext.Current.Response.Write(sX);
+            HttpContext.Current.Response.Write("<er a=\""+System.Security.SecurityElement.Escape(sError)+"\" />");
 		}
 
 		/// <summary>
@@ -464,15 +460,14 @@ namespace PriviNia.Utils
 			// Null, a database null and any string input, including an already formatted date,
 			// return an empty string. Other values are converted and formatted as zero-padded
 			// year-month-day.
-			if(myDate==null || myDate is DBNull || myDate.GetType().ToString().Equals("System.String"))
+			if(myDate==null || myDate is DBNull || myDate is string)
 			{
 				return("");
 			}
 			else
 			{
 				DateTime dateValue = Convert.ToDateTime(myDate);
-				string x = dateValue.Year.ToString("0000")+"-"+dateValue.Month.ToString("00")+"-"+dateValue.Day.ToString("00");
-				return(x);
+				return(dateValue.Year.ToString("0000")+"-"+dateValue.Month.ToString("00")+"-"+dateValue.Day.ToString("00"));
 			}
 		}
 

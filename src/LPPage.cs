@@ -23,15 +23,11 @@ namespace PriviNia.Utils {
 		}
 
     public string Quote(string sQ) {
-      string cStr = string.Empty;
-      cStr = sQ.Replace("'","''");
-      return cStr;
+      return sQ.Replace("'","''");
     }
 		
 		public string myLPTesting() {
-			string connStr = ConfigurationManager.ConnectionStrings["DBConn"].ConnectionString;
-
-			return connStr;
+			return ConfigurationManager.ConnectionStrings["DBConn"].ConnectionString;
 		}
 		
 		public System.Data.DataTable GetDataTable(string cQuery) {
@@ -115,9 +111,8 @@ namespace PriviNia.Utils {
    		
    		conn.Open();
    		try {
-   		  SqlTransaction myTrans = null;
    		  SqlCommand oCmd = new SqlCommand(cQuery, conn);
-   		  myTrans = conn.BeginTransaction(IsolationLevel.ReadUncommitted);
+   		  SqlTransaction myTrans = conn.BeginTransaction(IsolationLevel.ReadUncommitted);
    		  oCmd.Transaction = myTrans;
    		  oDataAdapter.SelectCommand = oCmd;
    		
@@ -138,9 +133,8 @@ namespace PriviNia.Utils {
    		
    		conn.Open();
    		try {
-   		  SqlTransaction myTrans = null;
    		  SqlCommand oCmd = new SqlCommand(cQuery, conn);
-   		  myTrans = conn.BeginTransaction(IsolationLevel.ReadUncommitted);
+   		  SqlTransaction myTrans = conn.BeginTransaction(IsolationLevel.ReadUncommitted);
    		  oCmd.Transaction = myTrans;
    		  oDataAdapter.SelectCommand = oCmd;
    		

@@ -23,18 +23,15 @@ namespace PriviNia.Utils {
     }
 		
 		public int XMLContainerGetInsertRecordCount(int nIdx) {
-			int nCount = m_RootRecords[nIdx].GetInsertCount();
-			return nCount;
+			return m_RootRecords[nIdx].GetInsertCount();
 		}
 
 		public int XMLContainerGetUpdateRecordCount(int nIdx) {
-      int nCount = m_RootRecords[nIdx].GetUpdateCount();
-      return nCount;
+      return m_RootRecords[nIdx].GetUpdateCount();
     }
 
     public int XMLContainerGetDeleteRecordCount(int nIdx) {
-      int nCount = m_RootRecords[nIdx].GetDeleteCount();
-			return nCount;
+			return m_RootRecords[nIdx].GetDeleteCount();
     }
 
     public int XMLContainerGetRootCount() {
@@ -42,42 +39,27 @@ namespace PriviNia.Utils {
     }
     
     public string XMLContainerGetInsertRecordData(int nId, int nRow, string sFieldName) {
-			string sValue = string.Empty;
-			sValue = m_RootRecords[nId].GetRecordData("insert", nRow, sFieldName);
-			
-			return sValue;
+			return m_RootRecords[nId].GetRecordData("insert", nRow, sFieldName);
     }
 		
 		public int XMLContainerGetInsertRecordKey(int nId, int nRow) {
-			int nKey = m_RootRecords[nId].GetRecordKey("insert", nRow);
-			
-			return nKey;
+			return m_RootRecords[nId].GetRecordKey("insert", nRow);
     }
 		
 		public string XMLContainerGetUpdateRecordData(int nId, int nRow, string sFieldName) {
-			string sValue = string.Empty;
-			sValue = m_RootRecords[nId].GetRecordData("update", nRow, sFieldName);
-			
-			return sValue;
+			return m_RootRecords[nId].GetRecordData("update", nRow, sFieldName);
     }
     
 		public int XMLContainerGetUpdateRecordKey(int nId, int nRow) {
-			int nKey = m_RootRecords[nId].GetRecordKey("update", nRow);
-			
-			return nKey;
+			return m_RootRecords[nId].GetRecordKey("update", nRow);
     }
     
 		public string XMLContainerGetDeleteRecordData(int nId, int nRow, string sFieldName) {
-			string sValue = string.Empty;
-			sValue = m_RootRecords[nId].GetRecordData("delete", nRow, sFieldName);
-			
-			return sValue;
+			return m_RootRecords[nId].GetRecordData("delete", nRow, sFieldName);
     }
 		
 		public int XMLContainerGetDeleteRecordKey(int nId, int nRow) {
-			int nKey = m_RootRecords[nId].GetRecordKey("delete", nRow);
-			
-			return nKey;
+			return m_RootRecords[nId].GetRecordKey("delete", nRow);
     }
     
     public string GetColumnIndexLetter(int ColumnIndex) {
@@ -116,7 +98,7 @@ namespace PriviNia.Utils {
       XmlAttribute xAttribute;
       xAttribute = RootNode.Attributes["fields"];
       if ( xAttribute != null) {
-      	m_FieldNames = SplitStr(RootNode.Attributes["fields"].Value);
+      	m_FieldNames = SplitStr(xAttribute.Value);
       }
 
       for (int nIdx = 0; nIdx < CommandNodelist.Count; nIdx++) {

@@ -134,7 +134,7 @@ namespace PriviNia.Utils {
 	}
 
   public void CHXMLWriteOpenTag() {
-   		string CHXMLOpenTag = "<root ";
+   		string CHXMLOpenTag;
    		string sHTagNames = string.Empty;
    		string hTags = string.Empty;
    		int nIdx;
