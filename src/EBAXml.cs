@@ -387,7 +387,7 @@ namespace PriviNia.Utils
             HttpContext.Current.Response.Buffer=true;
             HttpContext.Current.Response.Clear();
             EBA_GetHandlerFieldNames = new string[1000];
-            for (int i=0;i<=999;i++)
+            for (int i=0;i<EBA_GetHandlerFieldNames.Length;i++)
             {
                 EBA_GetHandlerFieldNames[i]="";
             }

@@ -207,8 +207,7 @@ namespace PriviNia.Utils {
         dDate = DateTime.ParseExact(sDate, "d", formatInfo);
       }
       catch (Exception) {
-				dDate = new DateTime(1,1,1);
-      	return dDate;	
+      	return DateTime.MinValue;
       }
       return dDate;
     }
